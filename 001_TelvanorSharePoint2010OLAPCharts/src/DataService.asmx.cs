@@ -1,0 +1,445 @@
+namespace Telvanor.SharePoint2010.OLAPCharts
+{
+    #region Using Statements
+
+    using System;
+    using System.Data;
+    using System.Xml.Serialization;
+    using System.Text;
+    using System.Web;
+    using System.Web.Services;
+    using System.Web.UI;
+    using System.Web.UI.WebControls;
+    using System.Web.UI.WebControls.WebParts;
+    using System.Web.Script;
+    using System.Web.Script.Services;
+    using Microsoft.SharePoint;
+    using Microsoft.SharePoint.WebPartPages;
+    using System.Web.Caching;
+
+    #endregion
+
+    [ScriptService]
+    [WebService(Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
+    public class DataService : WebService
+    {
+        /// <summary>
+        /// Get dimensions on columns/rows by a CUBE measure.
+        /// </summary>
+        /// <param name="connString">Connection String</param>
+        /// <param name="cubeName">Cube Name</param>
+        /// <param name="measure">Measure Name</param>
+        /// <returns>OK;#Error Message</returns>
+        [WebMethod]
+        public string GetDimensionsByMeasure(string connString, string cubeName, string measure)
+        {
+            string ret = string.Empty;
+
+            try
+            {
+                CubeAnalyzer cubeAnalyzer = new CubeAnalyzer();
+
+                // If the measure is empty
+                if (measure == string.Empty || measure == null || measure == "null" || measure == "undefined")
+                {
+                    // Get first measure
+                    measure = CubeCache.GetDefaultMeasure(connString, cubeName);
+                }
+
+                StringBuilder allDimsList = new StringBuilder();
+
+                string measureGroup = CubeCache.GetMeasureGroup(connString, cubeName, measure);
+
+                DataTable dimensions = CubeCache.GetMeasureGroupDimensions(connString, cubeName, measureGroup);
+                foreach (DataRow dim in dimensions.Rows)
+                {
+                    allDimsList.Append(dim["DIMENSION_UNIQUE_NAME"].ToString().Replace("[", "").Replace("]", "") +
+                        "#" + dim["DIMENSION_UNIQUE_NAME"].ToString() + ";");
+                }
+                ret = allDimsList.ToString();
+            }
+            catch (Exception exception)
+            {
+                ret = "Exception:" + exception.Message;
+                ErrorLog.Log(exception);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Get dimension hierarchies by a dimension.
+        /// </summary>
+        /// <param name="connString">Connection String</param>
+        /// <param name="cubeName">Cube Name</param>
+        /// <param name="dimensionUnique">Dimension Unique Name</param>
+        /// <returns>Hierarchies</returns>
+        [WebMethod]
+        public string GetDimensionHierarchies(string connString, string cubeName, string dimensionUnique)
+        {
+            string ret = string.Empty;
+
+            try
+            {
+                // Get all the hierarchies in the given dimension
+                DataRow[] hierarchies =
+                    CubeCache.GetDimensionHierarchies(connString, cubeName, dimensionUnique);
+
+                // Prepare the hierarchies as string to return from the web service.
+                StringBuilder hierarchiesList = new StringBuilder();
+                string lastHierarchyFolder = string.Empty;
+
+                for (int i = 0; i < hierarchies.Length; i++)
+                {
+                    // Iterate through the hierarchies.
+                    DataRow hierarchy = hierarchies[i];
+                    string hierarchyFolder = hierarchy["HIERARCHY_DISPLAY_FOLDER"].ToString();
+                    if (hierarchyFolder != string.Empty && lastHierarchyFolder != hierarchyFolder)
+                    {
+                        // Insert special value if entered new hierarchy folder.
+                        hierarchiesList.Append("!!;");
+                        lastHierarchyFolder = hierarchyFolder;
+                    }
+
+                    string defaultLevelUnique = CubeCache.GetDefaultLevel(connString, cubeName, hierarchy["HIERARCHY_UNIQUE_NAME"].ToString());
+                    if (defaultLevelUnique != string.Empty)
+                    {
+                        hierarchiesList.Append(hierarchy["HIERARCHY_NAME"]
+                        .ToString() + "#" + defaultLevelUnique + "#" + hierarchy["HIERARCHY_ORIGIN"].ToString() + ";");
+                    }
+                }
+                ret = hierarchiesList.ToString();
+            }
+            catch (Exception exception)
+            {
+                ret = "Exception:" + exception.Message;
+                ErrorLog.Log(exception);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Get measure groups by cube name.
+        /// </summary>
+        /// <param name="connString">Connection String</param>
+        /// <param name="cubeName">Cube Name</param>
+        /// <returns>Measure groups and measures.</returns>
+        [WebMethod]
+        public string GetMeasureGroups(string connString, string cubeName)
+        {
+            string ret = string.Empty;
+            try
+            {
+                // Get all the measure groups in the given cube
+                DataTable measureGroups = CubeCache.GetMeasureGroups(connString, cubeName);
+
+                foreach (DataRow measureGroup in measureGroups.Rows)
+                {
+                    ret += measureGroup["Measuregroup_name"] + ";@;";
+                }
+            }
+            catch (Exception exception)
+            {
+                ret = "Exception:" + exception.Message;
+                ErrorLog.Log(exception);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Get measures by measure group and cube name.
+        /// </summary>
+        /// <param name="connString">Connection String</param>
+        /// <param name="cubeName">Cube Name</param>
+        /// <param name="measureGroup">Measure Group</param>
+        /// <returns>Measures</returns>
+        [WebMethod]
+        public string GetMeasures(string connString, string cubeName, string measureGroup)
+        {
+            string ret = string.Empty;
+            try
+            {
+                DataRow[] measures = null;
+                DataTable allMeasures = CubeCache.GetMeasures(connString, cubeName);
+
+                if (measureGroup != "OtherUngroupedMeasures")
+                {
+                    measures = allMeasures.Select("[Measuregroup_name]='" + (measureGroup ?? string.Empty).Replace("'", "''") + "'");
+
+                    foreach (DataRow measure in measures)
+                    {
+                        ret += measure["Measure_unique_name"] + ";#;";
+                        ret += measure["Measure_name"] + ";@;";
+                    }
+                }
+                else
+                {
+                    foreach (DataRow measure in allMeasures.Rows)
+                    {
+                        if (measure["MEASUREGROUP_NAME"] == System.DBNull.Value || string.IsNullOrEmpty(measure["MEASUREGROUP_NAME"].ToString()))
+                        {
+                            ret += measure["Measure_unique_name"] + ";#;";
+                            ret += measure["Measure_name"] + ";@;";
+                        }
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                ret = "Exception:" + exception.Message;
+                ErrorLog.Log(exception);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Save chart data into the web part proeprties using web service.
+        /// </summary>
+        /// <param name="PageURL">Page URL</param>
+        /// <param name="Server">Server</param>
+        /// <param name="CubeName">Cube Name</param>
+        /// <param name="SeriesLevelUnique">Series Level Unique</param>
+        /// <param name="CategoryLevelUnique">Category Level Unique</param>
+        /// <param name="SeriesLevelTitle">Series Level Title</param>
+        /// <param name="CategoryLevelTitle">Category Level Title</param>
+        /// <param name="MeasureUnique">MeasureUnique</param>
+        /// <param name="MeasureTitle">Measure Name</param>
+        /// <param name="ChartType">Chart Type</param>
+        /// <param name="ChartColorPallete">Chart Color Pallete</param>
+        /// <param name="PieDetails">Pie Details</param>
+        /// <param name="ChartTheme">Chart Theme</param>
+        /// <param name="FontName">Font Name</param>
+        /// <param name="FontSize">Font Size</param>
+        /// <param name="FontColor">Font Color</param>
+        /// <param name="LegendOptions">Legend Options</param>
+        /// <param name="SortSeriesLevelUnique">Sort Series Levels Unique</param>
+        /// <param name="EnableSorting">Enable Sorting</param>
+        /// <param name="AscSorting">Asc Sorting</param>
+        /// <param name="Enable3D">Enable 3D</param>
+        /// <param name="ShowValues">Show Values</param>
+        /// <param name="HideFilters">Hide Filters</param>
+        /// <param name="HideCategoryTitle">Hide Category Title</param>
+        /// <param name="HideEmpty">Hide Empty Members</param>
+        /// <param name="HideMeasureTitle">Hide Measure Title</param>
+        /// <param name="ShowTop">Show Top</param>
+        /// <param name="DrillthroughMembers">Drillthrough Members</param>
+        /// <param name="Filters">Filters</param>
+        /// <param name="Caching">Caching</param>
+        /// <returns>Return Message</returns>
+        [WebMethod]
+        public string SaveChartData(string PageURL, string webPartID,
+            string Server, string CubeName, string OLAPDatabase, string SeriesLevelUnique,
+            string CategoryLevelUnique, string SeriesLevelTitle, string CategoryLevelTitle,
+            string MeasureUnique, string MeasureTitle, string ChartType, string ChartColorPallete, string PieDetails,
+            string ChartTheme, string FontName, string FontSize,
+            string FontColor, string LegendOptions, string SortSeriesLevelUnique,
+            string EnableSorting, string AscSorting, string Enable3D,
+            string ShowValues, string HideFilters, string HideCategoryTitle,
+            string HideEmpty, string HideMeasureTitle, string ShowTop, string DrillthroughMembers, string Filters, string Caching)
+        {
+            SPWeb site = null;
+            SPSite curSite = null;
+            try
+            {
+                curSite = SPContext.Current.Site;
+                site = SPContext.Current.Web;
+                curSite.AllowUnsafeUpdates = true;
+                site.AllowUnsafeUpdates = true;
+
+                // Solving 403 on set personal properties with Web Methods.
+                HttpContext.Current.Items["FormDigestValidated"] = true;
+
+                SPFile spFile = site.GetFile(PageURL);
+                SPLimitedWebPartManager manager = spFile.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+
+                WebPart myWP = manager.WebParts[webPartID];
+                ((TelvanorOLAPChart2010)myWP).Server = null;
+                ((TelvanorOLAPChart2010)myWP).CubeName = null;
+                ((TelvanorOLAPChart2010)myWP).OLAPDatabase = null;
+                ((TelvanorOLAPChart2010)myWP).SeriesLevelUnique = null;
+                ((TelvanorOLAPChart2010)myWP).CategoryLevelUnique = null;
+                ((TelvanorOLAPChart2010)myWP).SeriesLevelTitle = null;
+                ((TelvanorOLAPChart2010)myWP).CategoryLevelTitle = null;
+                ((TelvanorOLAPChart2010)myWP).MeasureUnique = null;
+                ((TelvanorOLAPChart2010)myWP).MeasureTitle = null;
+                ((TelvanorOLAPChart2010)myWP).ChartType = null;
+                ((TelvanorOLAPChart2010)myWP).ChartColorPallete = null;
+                ((TelvanorOLAPChart2010)myWP).PieDetails = null;
+                ((TelvanorOLAPChart2010)myWP).ChartTheme = null;
+                ((TelvanorOLAPChart2010)myWP).FontName = null;
+                ((TelvanorOLAPChart2010)myWP).FontSize = null;
+                ((TelvanorOLAPChart2010)myWP).FontColor = null;
+                ((TelvanorOLAPChart2010)myWP).LegendOptions = null;
+                ((TelvanorOLAPChart2010)myWP).SortSeriesLevelUnique = null;
+                ((TelvanorOLAPChart2010)myWP).EnableSorting = false;
+                ((TelvanorOLAPChart2010)myWP).AscSorting = false;
+                ((TelvanorOLAPChart2010)myWP).Enable3D = false;
+                ((TelvanorOLAPChart2010)myWP).ShowValues = false;
+                ((TelvanorOLAPChart2010)myWP).HideFilters = false;
+                ((TelvanorOLAPChart2010)myWP).HideCategoryTitle = false;
+                ((TelvanorOLAPChart2010)myWP).HideEmpty = false;
+                ((TelvanorOLAPChart2010)myWP).HideMeasureTitle = false;
+                ((TelvanorOLAPChart2010)myWP).ShowTop = 0;
+                ((TelvanorOLAPChart2010)myWP).DrillthroughMembers = null;
+                ((TelvanorOLAPChart2010)myWP).Filters = null;
+                ((TelvanorOLAPChart2010)myWP).Caching = 0;
+
+                if (!string.IsNullOrEmpty(Server))
+                {
+                    ((TelvanorOLAPChart2010)myWP).Server = Server;
+                }
+                if (!string.IsNullOrEmpty(CubeName))
+                {
+                    ((TelvanorOLAPChart2010)myWP).CubeName = CubeName;
+                }
+                if (!string.IsNullOrEmpty(OLAPDatabase))
+                {
+                    ((TelvanorOLAPChart2010)myWP).OLAPDatabase = OLAPDatabase;
+                }
+                if (!string.IsNullOrEmpty(SeriesLevelUnique))
+                {
+                    ((TelvanorOLAPChart2010)myWP).SeriesLevelUnique = SeriesLevelUnique;
+                }
+                if (!string.IsNullOrEmpty(CategoryLevelUnique))
+                {
+                    ((TelvanorOLAPChart2010)myWP).CategoryLevelUnique = CategoryLevelUnique;
+                }
+                if (!string.IsNullOrEmpty(SeriesLevelTitle))
+                {
+                    ((TelvanorOLAPChart2010)myWP).SeriesLevelTitle = SeriesLevelTitle;
+                }
+                if (!string.IsNullOrEmpty(CategoryLevelTitle))
+                {
+                    ((TelvanorOLAPChart2010)myWP).CategoryLevelTitle = CategoryLevelTitle;
+                }
+                if (!string.IsNullOrEmpty(MeasureUnique))
+                {
+                    ((TelvanorOLAPChart2010)myWP).MeasureUnique = MeasureUnique;
+                }
+                if (!string.IsNullOrEmpty(MeasureTitle))
+                {
+                    ((TelvanorOLAPChart2010)myWP).MeasureTitle = MeasureTitle;
+                }
+                if (!string.IsNullOrEmpty(ChartType))
+                {
+                    ((TelvanorOLAPChart2010)myWP).ChartType = ChartType;
+                }
+                if (!string.IsNullOrEmpty(ChartColorPallete))
+                {
+                    ((TelvanorOLAPChart2010)myWP).ChartColorPallete = ChartColorPallete;
+                }
+                if (!string.IsNullOrEmpty(PieDetails))
+                {
+                    ((TelvanorOLAPChart2010)myWP).PieDetails = PieDetails;
+                }
+                if (!string.IsNullOrEmpty(ChartTheme))
+                {
+                    ((TelvanorOLAPChart2010)myWP).ChartTheme = ChartTheme;
+                }
+                if (!string.IsNullOrEmpty(FontName))
+                {
+                    ((TelvanorOLAPChart2010)myWP).FontName = FontName;
+                }
+                if (!string.IsNullOrEmpty(FontSize))
+                {
+                    ((TelvanorOLAPChart2010)myWP).FontSize = FontSize;
+                }
+                if (!string.IsNullOrEmpty(FontColor))
+                {
+                    ((TelvanorOLAPChart2010)myWP).FontColor = FontColor;
+                }
+                if (!string.IsNullOrEmpty(LegendOptions))
+                {
+                    ((TelvanorOLAPChart2010)myWP).LegendOptions = LegendOptions;
+                }
+                if (!string.IsNullOrEmpty(SortSeriesLevelUnique))
+                {
+                    ((TelvanorOLAPChart2010)myWP).SortSeriesLevelUnique = SortSeriesLevelUnique;
+                }
+                if (!string.IsNullOrEmpty(EnableSorting))
+                {
+                    ((TelvanorOLAPChart2010)myWP).EnableSorting = Convert.ToBoolean(EnableSorting);
+                }
+                if (!string.IsNullOrEmpty(AscSorting))
+                {
+                    ((TelvanorOLAPChart2010)myWP).AscSorting = Convert.ToBoolean(AscSorting);
+                }
+                if (!string.IsNullOrEmpty(Enable3D))
+                {
+                    ((TelvanorOLAPChart2010)myWP).Enable3D = Convert.ToBoolean(Enable3D);
+                }
+                if (!string.IsNullOrEmpty(ShowValues))
+                {
+                    ((TelvanorOLAPChart2010)myWP).ShowValues = Convert.ToBoolean(ShowValues);
+                }
+                if (!string.IsNullOrEmpty(HideFilters))
+                {
+                    ((TelvanorOLAPChart2010)myWP).HideFilters = Convert.ToBoolean(HideFilters);
+                }
+                if (!string.IsNullOrEmpty(HideCategoryTitle))
+                {
+                    ((TelvanorOLAPChart2010)myWP).HideCategoryTitle = Convert.ToBoolean(HideCategoryTitle);
+                }
+                if (!string.IsNullOrEmpty(HideEmpty))
+                {
+                    ((TelvanorOLAPChart2010)myWP).HideEmpty = Convert.ToBoolean(HideEmpty);
+                }
+                if (!string.IsNullOrEmpty(HideMeasureTitle))
+                {
+                    ((TelvanorOLAPChart2010)myWP).HideMeasureTitle = Convert.ToBoolean(HideMeasureTitle);
+                }
+                if (!string.IsNullOrEmpty(ShowTop))
+                {
+                    ((TelvanorOLAPChart2010)myWP).ShowTop = Convert.ToInt32(ShowTop);
+                }
+                if (!string.IsNullOrEmpty(DrillthroughMembers))
+                {
+                    ((TelvanorOLAPChart2010)myWP).DrillthroughMembers = DrillthroughMembers;
+                }
+                if (!string.IsNullOrEmpty(Filters))
+                {
+                    ((TelvanorOLAPChart2010)myWP).Filters = Filters;
+                }
+                //Caching
+                if (!string.IsNullOrEmpty(Caching))
+                {
+                    ((TelvanorOLAPChart2010)myWP).Caching = Convert.ToInt32(Caching);
+                }
+                manager.SaveChanges(myWP);
+
+
+            }
+            catch (Exception exception)
+            {
+                return "Exception:" + exception.Message;
+            }
+            finally
+            {
+                site.AllowUnsafeUpdates = false;
+                curSite.AllowUnsafeUpdates = false;
+            }
+            return "ok";
+        }
+
+        /// <summary>
+        /// Test Connection
+        /// </summary>
+        /// <param name="connString">Connection String</param>
+        /// <param name="cubeName">Cube Name</param>
+        /// <returns>Result: ok or Exception Message.</returns>
+        [WebMethod]
+        public string TestConnection(string connString, string cubeName)
+        {
+            string ret = string.Empty;
+            try
+            {
+                ret = CubeAnalyzer.TestConnection(connString, cubeName);
+            }
+            catch (Exception exception)
+            {
+                return "Exception:" + exception.Message;
+            }
+            return ret;
+        }
+    }
+}
