@@ -175,6 +175,8 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         {
             _analysisChart = new System.Web.UI.DataVisualization.Charting.Chart();
             _analysisChart.Palette = _pallete;
+            _analysisChart.Customize += new EventHandler(_analysisChart_Customize);
+            _analysisChart.PrePaint += new EventHandler<ChartPaintEventArgs>(_analysisChart_PrePaint);
             
             renderChart();
 
@@ -195,8 +197,8 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             // colouring from being applied again on a later call.
             if (!_prePaintEventWorksDone)
             {
-                setTransparency();
                 setSeriesColors();
+                setTransparency();
 
                 _prePaintEventWorksDone = true;
             }
@@ -227,6 +229,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         }
         private void setSeriesColors()
         {
+            _analysisChart.ApplyPaletteColors();
         }
         private void setTransparency()
         {
@@ -507,6 +510,17 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 Microsoft.AnalysisServices.AdomdClient.Tuple tuple;
                 tuple = OLAPCellSet.Axes[1].Set.Tuples[0];
                 string realSeria = tuple.Members[0].Caption;
+
+                for (int countColumns = 0; countColumns < OLAPCellSet.Axes[1].Set.Tuples.Count; countColumns++)
+                {
+                    for (int countRows = 0; countRows < OLAPCellSet.Axes[0].Set.Tuples.Count; countRows++)
+                    {
+                        if (OLAPCellSet.Cells[countRows, countColumns].Value != DBNull.Value)
+                        {
+                            realTotal += Convert.ToDouble(OLAPCellSet.Cells[countRows, countColumns].Value);
+                        }
+                    }
+                }
                 
                 for (int countColumns = 0; countColumns < OLAPCellSet.Axes[1].Set.Tuples.Count; countColumns++)
                 {
