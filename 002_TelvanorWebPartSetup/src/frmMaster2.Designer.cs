@@ -62,7 +62,7 @@ namespace Telvanor.WebPart.Setup
             // frmMaster2
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.ClientSize = new System.Drawing.Size(532, 361);
             this.Controls.Add(this.lblStepTitle);
             this.Controls.Add(this.btnPrevious);

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Telvanor.SharePoint2010.OLAPCharts.ChartCacheHandler" %>

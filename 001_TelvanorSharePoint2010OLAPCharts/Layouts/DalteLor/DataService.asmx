@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Telvanor.SharePoint2010.OLAPCharts.DataService" %>
