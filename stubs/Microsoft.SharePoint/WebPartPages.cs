@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Web;
-using System.Web.Compilation;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
 
@@ -41,7 +40,7 @@ namespace Microsoft.SharePoint.WebPartPages
 
         static WebPart Load(XElement entry)
         {
-            Type type = BuildManager.GetType((string)entry.Attribute("type"), true);
+            Type type = Type.GetType((string)entry.Attribute("type"), true);
             WebPart webPart = (WebPart)Activator.CreateInstance(type);
             webPart.ID = (string)entry.Attribute("id");
             foreach (XElement property in entry.Elements("property"))

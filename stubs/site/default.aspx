@@ -1,0 +1,24 @@
+<%@ Page Language="C#" %>
+<%@ Import Namespace="Microsoft.SharePoint" %>
+<%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
+<%-- The example site's web part page. It does SharePoint's part and no more: it adds the page's web parts from the web part store of the SharePoint stand-in. --%>
+<script runat="server">
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        foreach (WebPart webPart in SPContext.Current.Web.GetFile(Request.Path).GetLimitedWebPartManager(PersonalizationScope.Shared).WebParts)
+        {
+            WebParts.Controls.Add(webPart);
+        }
+    }
+</script>
+<!DOCTYPE html>
+<html>
+<head>
+    <title>Telvanor OLAP Charts example site</title>
+</head>
+<body>
+    <form id="form1" runat="server">
+        <div id="WebParts" runat="server"></div>
+    </form>
+</body>
+</html>
