@@ -51,15 +51,15 @@ namespace Microsoft.SharePoint.WebPartPages
             return webPart;
         }
 
-        /// <summary>Stores the web part's personalizable properties.</summary>
+        /// <summary>Stores the web part's personalizable properties; its other stored properties stay.</summary>
         public void SaveChanges(WebPart webPart)
         {
             XDocument store = XDocument.Load(StorePath);
             XElement entry = Entries(store).First(w => (string)w.Attribute("id") == webPart.ID);
-            entry.Elements("property").Remove();
-            foreach (PropertyInfo info in webPart.GetType().GetProperties())
+            foreach (PropertyInfo info in webPart.GetType().GetProperties().Where(p => Attribute.IsDefined(p, typeof(PersonalizableAttribute))))
             {
-                object value = Attribute.IsDefined(info, typeof(PersonalizableAttribute)) ? info.GetValue(webPart, null) : null;
+                entry.Elements("property").Where(p => (string)p.Attribute("name") == info.Name).Remove();
+                object value = info.GetValue(webPart, null);
                 if (value != null)
                 {
                     entry.Add(new XElement("property", new XAttribute("name", info.Name),

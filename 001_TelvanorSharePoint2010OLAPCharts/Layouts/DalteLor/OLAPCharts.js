@@ -144,6 +144,6 @@ function filterExpandCollapse(img) {
     if (expand && cell.innerHTML == '') {
         var q = olapQuery(), box = img.parentNode.getElementsByTagName('input')[0];
         olapCall('FilterService', 'GetHierarchyLevelMembers', { connString: olapConnString(q), cubeName: q.CubeName, filterUnique: box.name.substring(4),
-            levelNumber: parseInt(img.name.replace('LevelNumber', ''), 10), memberUnique: cell.id.substring('ChildMembers_'.length) }, function (html) { cell.innerHTML = html; });
+            levelNumber: parseInt(img.name.replace('LevelNumber', ''), 10) + 1, memberUnique: cell.id.substring('ChildMembers_'.length) }, function (html) { cell.innerHTML = html; });
     }
 }
