@@ -31,7 +31,6 @@ setup_dir() {
 
 case "${1:-}" in
   test)
-    setup_dir out/testsetup
     runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472)
     set +e
     mono "$runner/xunit.console.exe" tests/bin/Release/Telvanor.Tests.dll -noshadow -parallel none | tee out/test.log
@@ -39,7 +38,7 @@ case "${1:-}" in
     set -e
     totals=$(grep -E '^=== TEST EXECUTION SUMMARY|Total: ' out/test.log | tail -1)
     passed=$(echo "$totals" | sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p')
-    read -r total errors failed skipped <<< "$passed"
+    read -r total errors failed skipped <<< "${passed:-0 1 0 0}"
     echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
     exit "$status"
     ;;
