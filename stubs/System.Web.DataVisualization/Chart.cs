@@ -141,7 +141,7 @@ namespace System.Web.UI.DataVisualization.Charting
                     : Series.Select(s => new { Text = s.Name, Color = s.Color, Attributes = s.LegendMapAreaAttributes });
                 bool vertical = legend.Docking == Docking.Left || legend.Docking == Docking.Right;
                 double x = legend.Docking == Docking.Right ? right - 110 : left, y = legend.Docking == Docking.Bottom ? bottom - 18 : top;
-                svg.Append("<g class=\"legend\"><text x=\"" + Num(x) + "\" y=\"" + Num(y + 10) + "\" font-size=\"8pt\">" + Enc(legend.Title) + "</text>");
+                svg.Append("<g class=\"legend\">" + Text(x, y + 10, legend.Title, legend.TitleForeColor, "start", legend.TitleFont));
                 double ex = x + (vertical ? 0 : 8 + 7 * (legend.Title ?? "").Length), ey = y + (vertical ? 16 : 0);
                 foreach (var entry in entries)
                 {
