@@ -129,6 +129,24 @@ namespace Telvanor.Tests
         }
 
         [Fact]
+        public void MillionsGetTheMillionsFormat()
+        {
+            Environment.SetEnvironmentVariable("OLAP_STANDIN_DATA", TestContext.RepoFile("tests/Data"));
+            try
+            {
+                CellSet cellSet = new CubeAnalyzer { ConnString = "Data Source=localhost;Catalog=BigSales;", CubeName = "Sales", CategoryLevelUnique = "[Region].[Region].[Region]", MeasureUnique = Sales }.ExecuteCellSet();
+                AnalysisChart chart = Chart(cellSet, SeriesChartType.Column);
+                string svg = Render(chart, true);
+                Assert.Equal("{0:#,,M}", chart.Chart.ChartAreas[0].AxisY.LabelStyle.Format);
+                Assert.Contains(">4M</text>", svg);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OLAP_STANDIN_DATA", null);
+            }
+        }
+
+        [Fact]
         public void CryptoRoundTripsAndTheLicenceStaysInForce()
         {
             string secret = Crypto.EncryptString("Server@!@host@!@SPOLAPChart", "passphrase");

@@ -15,10 +15,11 @@ namespace Telvanor.Tests
     {
         const string WebConfig = "C:\\inetpub\\wwwroot\\wss\\VirtualDirectories\\8080\\web.config";
         readonly string _previous = Directory.GetCurrentDirectory();
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "setup" + Guid.NewGuid().ToString("N"));
 
         public SetupTests()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "setup" + Guid.NewGuid().ToString("N"));
+            string dir = _dir;
             Directory.CreateDirectory(Path.Combine(dir, "C:/inetpub/wwwroot/wss/VirtualDirectories/8080"));
             File.Copy(TestContext.RepoFile("stubs/farm/farm.xml"), Path.Combine(dir, "farm.xml"));
             File.Copy(TestContext.RepoFile("stubs/farm/web.config"), Path.Combine(dir, "C:/inetpub/wwwroot/wss/VirtualDirectories/8080/web.config"));
@@ -28,6 +29,7 @@ namespace Telvanor.Tests
         public void Dispose()
         {
             Directory.SetCurrentDirectory(_previous);
+            Directory.Delete(_dir, true);
         }
 
         static XDocument Config()
