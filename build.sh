@@ -31,7 +31,8 @@ setup_dir() {
 
 case "${1:-}" in
   test)
-    runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472)
+    packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+    runner=$packages/xunit.runner.console/2.9.3/tools/net472
     set +e
     mono "$runner/xunit.console.exe" tests/bin/Release/Telvanor.Tests.dll -noshadow -parallel none | tee out/test.log
     status=${PIPESTATUS[0]}
