@@ -6,7 +6,6 @@
 #   bash build.sh site     build, then serve the example SharePoint site on 127.0.0.1 (port: SITE_PORT, default 8088)
 set -euo pipefail
 cd "$(dirname "$0")"
-root=$(pwd)
 export MONO_IOMAP=all
 
 dotnet build Telvanor.slnx -c Release -nologo -v q -clp:ErrorsOnly

@@ -48,7 +48,6 @@ namespace System.Web.UI.DataVisualization.Charting
 
         public event EventHandler Customize;
         public event EventHandler<ChartPaintEventArgs> PrePaint;
-        public event EventHandler<CustomizeLegendEventArgs> CustomizeLegend;
 
         static bool IsPie(SeriesChartType type)
         {
@@ -115,8 +114,6 @@ namespace System.Web.UI.DataVisualization.Charting
                 Customize(this, EventArgs.Empty);
             if (PrePaint != null)
                 PrePaint(this, new ChartPaintEventArgs());
-            if (CustomizeLegend != null)
-                CustomizeLegend(this, new CustomizeLegendEventArgs());
 
             double width = Width.IsEmpty ? 300 : Width.Value, height = Height.IsEmpty ? 300 : Height.Value;
             StringBuilder svg = new StringBuilder();
@@ -251,7 +248,7 @@ namespace System.Web.UI.DataVisualization.Charting
                 {
                     bool areaType = current.ChartType == SeriesChartType.Area || current.ChartType == SeriesChartType.SplineArea
                         || current.ChartType == SeriesChartType.StackedArea || current.ChartType == SeriesChartType.StackedArea100;
-                    svg.Insert(svg.Length, areaType
+                    svg.Append(areaType
                         ? "<polygon points=\"" + Num(plotLeft + slot / 2) + "," + Num(plotBottom) + " " + string.Join(" ", line) + " " + Num(plotLeft + slot * (line.Count - 0.5)) + "," + Num(plotBottom) + "\" fill=\"" + Css(current.Color) + "\" fill-opacity=\"0.6\" />"
                         : "<polyline points=\"" + string.Join(" ", line) + "\" fill=\"none\" stroke=\"" + Css(current.Color) + "\" stroke-width=\"" + Math.Max(1, current.BorderWidth) + "\" />");
                 }
