@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -102,8 +103,9 @@ namespace Telvanor.Tests
 
             chart = Chart(Query("[Region].[Region].[Region]", null, false), SeriesChartType.Doughnut);
             chart.PieDetails = "CategoriesValues";
+            chart.MeasureCurrencySymbols[Sales + "prefix"] = "$";
             Render(chart, true);
-            Assert.Equal("North (2,824.00)", chart.Chart.Series[0].Points[0].Label);
+            Assert.Equal("North ($2,824.00)", chart.Chart.Series[0].Points[0].Label);
         }
 
         [Fact]
@@ -144,6 +146,31 @@ namespace Telvanor.Tests
             {
                 Environment.SetEnvironmentVariable("OLAP_STANDIN_DATA", null);
             }
+        }
+
+        /// <summary>The chart page of one frame, run up to its licence wall; it keeps the cell set it got.</summary>
+        class ChartPage : ChartAnalysis
+        {
+            public ChartPage()
+            {
+                form1 = new System.Web.UI.HtmlControls.HtmlForm();
+            }
+
+            public CellSet Load(string query)
+            {
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/_layouts/DalteLor/ChartAnalysis.aspx", query), new HttpResponse(TextWriter.Null));
+                ProcessRequest(HttpContext.Current);
+                return (CellSet)typeof(ChartAnalysis).GetField("OLAPCellSet", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
+            }
+        }
+
+        [Fact]
+        public void ChartPageServesACachedCellSetOnlyToTheSameQuery()
+        {
+            string query = "RunAnalysis=1&Server=localhost&OLAPDatabase=SalesDemo&CubeName=Sales&ClientControlID=cachedFrame&Caching=5&CategoryLevelUnique=";
+            CellSet categories = new ChartPage().Load(query + "[Product].[Product Categories].[Category]");
+            Assert.Equal("North", new ChartPage().Load(query + "[Region].[Region].[Region]").Axes[1].Set.Tuples[0].Members[0].Caption);
+            Assert.Same(categories, new ChartPage().Load(query + "[Product].[Product Categories].[Category]"));
         }
 
         [Fact]

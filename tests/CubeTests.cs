@@ -81,6 +81,9 @@ namespace Telvanor.Tests
             Assert.Equal(new object[] { 987.0, 2112.0, 1575.0 }, Column(analyzer.ExecuteCellSet(), 0));
             analyzer.Filters = Year2025 + "@" + North;
             Assert.Equal(175.0, analyzer.ExecuteCellSet().Cells[0, 0].Value);
+            // A filter holds member names only: MDX of its own is refused before anything is sent.
+            analyzer.Filters = "[Date].[Calendar]!Calendar!TOPCOUNT([Date].[Calendar].[Year], 1),!first,";
+            Assert.Throws<ArgumentException>(() => analyzer.ExecuteCellSet());
         }
 
         [Fact]
@@ -107,6 +110,8 @@ namespace Telvanor.Tests
             Assert.Equal("", CubeCache.GetDrillDownLevel(c, "Sales", "[Date].[Calendar]", "[Date].[Calendar].[Month]", out name));
             Assert.Equal(2, CubeCache.GetDimensionHierarchies(c, "Sales", "[Product]").Length);
             Assert.Equal(2, CubeCache.GetMeasureGroups(c, "Sales").Rows.Count);
+            Assert.Equal(3, CubeCache.GetDimensions(c, "Sales").Rows.Count);
+            Assert.Equal(new DateTime(2026, 6, 30, 12, 0, 0), CubeCache.GetCubeLastUpdateTime(c, "Sales"));
             Assert.Equal(typeof(decimal), CubeCache.GetMeasureType(c, "Sales", Sales));
             Assert.Equal(typeof(int), CubeCache.GetMeasureType(c, "Sales", "[Measures].[Order Count]"));
             Assert.True(CubeCache.IsMeasureCurrency(c, "Sales", Sales));
@@ -143,7 +148,7 @@ namespace Telvanor.Tests
             string root = service.GetHierarchyLevelMembers(TestContext.ConnString, "Sales", "[Date].[Calendar]", 0, null);
             int children = root.IndexOf("id='ChildMembers_[Date].[Calendar].[All]'");
             Assert.True(root.IndexOf("id='f_[Date].[Calendar].[All]'") < children);
-            Assert.True(root.IndexOf("id='f_[Date].[Calendar].[Year].&[2026]'") > children);
+            Assert.True(root.IndexOf("id='f_[Date].[Calendar].[Year].&amp;[2026]'") > children);
             Assert.Contains("name='LevelNumber1'", root);
 
             string quarters = service.GetHierarchyLevelMembers(TestContext.ConnString, "Sales", "[Date].[Calendar]", 2, "[Date].[Calendar].[Year].&[2025]");

@@ -95,6 +95,10 @@ namespace Telvanor.Tests
 
             string missingLevel = Get("/_layouts/DalteLor/ChartAnalysis.aspx?RunAnalysis=1&Server=localhost&OLAPDatabase=SalesDemo&CubeName=Sales&CategoryLevelUnique=%5BProduct%5D.%5BNope%5D.%5BCategory%5D");
             Assert.Contains("Error Message: Query (1, 1) The &#39;[Product].[Nope].[Category]&#39;", missingLevel);
+
+            // The database name is one value of the connection string, not a place for more keywords.
+            string catalog = Get(source.Replace("OLAPDatabase=SalesDemo", "OLAPDatabase=Nope%3BCatalog%3DSalesDemo"));
+            Assert.Contains("Error Message: Either the user does not have access to the &#39;Nope;Catalog=SalesDemo&#39; database", catalog);
         }
 
         [Fact]
@@ -130,12 +134,18 @@ namespace Telvanor.Tests
         [Fact]
         public void SaveChartDataChangesTheWebPartsSettings()
         {
-            Assert.Contains(">ok<", Post("/_layouts/DalteLor/DataService.asmx/SaveChartData", "application/x-www-form-urlencoded", SaveForm("g_salesChart")));
+            string save = "/_layouts/DalteLor/DataService.asmx/SaveChartData", form = "application/x-www-form-urlencoded";
+            string digest = "&__REQUESTDIGEST=" + Uri.EscapeDataString(Regex.Match(Get("/default.aspx"), "name=\"__REQUESTDIGEST\"[^>]* value=\"([^\"]+)\"").Groups[1].Value);
+            Assert.Contains(">Exception:The security validation for this page is invalid.<", Post(save, form, SaveForm("g_salesChart")));
+            Assert.Contains(">Exception:The security validation", Post(save, form, SaveForm("g_salesChart") + digest.Replace("0x", "0x1")));
+            Assert.DoesNotContain("[Order Count]", FrameSource());
+
+            Assert.Contains(">ok<", Post(save, form, SaveForm("g_salesChart") + digest));
             string source = FrameSource();
             Assert.Contains("&CategoryLevelUnique=[Date].[Calendar].[Year]&MeasureUnique=[Measures].[Order Count]&ChartType=17&", source);
             Assert.Contains("&HideEmpty=true&ShowTop=3&", source);
             Assert.DoesNotContain("DrillthroughMembers", source);
-            Assert.Contains(">Exception:", Post("/_layouts/DalteLor/DataService.asmx/SaveChartData", "application/x-www-form-urlencoded", SaveForm("g_missing")));
+            Assert.Contains(">Exception:", Post(save, form, SaveForm("g_missing") + digest));
         }
 
         [Fact]
@@ -143,7 +153,7 @@ namespace Telvanor.Tests
         {
             string tree = Json("FilterService", "GetHierarchyLevelMembers", Conn + ",\"filterUnique\":\"[Date].[Calendar]\",\"levelNumber\":0,\"memberUnique\":null");
             Assert.Contains("ChildMembers_[Date].[Calendar].[All]", tree);
-            Assert.Contains("f_[Date].[Calendar].[Year].&[2026]", tree);
+            Assert.Contains("f_[Date].[Calendar].[Year].&amp;[2026]", tree);
             string children = Json("FilterService", "GetHierarchyLevelMembers", Conn + ",\"filterUnique\":\"[Date].[Calendar]\",\"levelNumber\":2,\"memberUnique\":\"[Date].[Calendar].[Year].&[2026]\"");
             Assert.Contains("title=\\u0027Q2 2026\\u0027", children);
             Assert.DoesNotContain("2025", children);
@@ -181,6 +191,12 @@ namespace Telvanor.Tests
 
             Assert.DoesNotContain("Print view", Get(Drillthrough + "&PrintView=1"));
             Assert.Contains("Error message: ", Get(Drillthrough.Replace("%26%5BBikes%5D", "%26%5BBoats%5D")));
+
+            // Cell values are HTML text; a filter or level is member names, not MDX of the request's own.
+            string accessories = Drillthrough.Replace("%26%5BBikes%5D", "%26%5BAccessories%5D").Replace("%5BDate%5D.%5BCalendar%5D.%5BMonth%5D!Month", "%5BProduct%5D.%5BProduct%20Categories%5D.%5BSubcategory%5D!Subcategory");
+            Assert.Contains("<td>Bottles &amp; Cages</td>", Get(accessories));
+            Assert.Contains("Error message: Not a unique name: TOPCOUNT(", Get(Drillthrough + "&Filters=%5BDate%5D.%5BCalendar%5D!Calendar!TOPCOUNT(%5BDate%5D.%5BCalendar%5D.%5BYear%5D%2C1)%2C!first%2C"));
+            Assert.Contains("Error message: Not a unique name: ", Get(Drillthrough.Replace("%26%5BBikes%5D", "%26%5BBikes%5D%7D")));
         }
 
         [Fact]

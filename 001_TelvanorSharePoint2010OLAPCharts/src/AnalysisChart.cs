@@ -543,7 +543,8 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                         title,
                         Chart.Series[0].Name,
                         Chart.Series[0].Name,
-                        "measureUnique");
+                        MeasureUnique);
+                    pointCount++;
 
                     string seriaReal = realSeria;
                     string seria = realSeria;
@@ -619,7 +620,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                             title,
                             seria,
                             seriaReal,
-                            "measureUnique");
+                            MeasureUnique);
 
                         string tooltipSeria = seria;
                         // When the series member is the measure itself, the menu is labelled
@@ -651,6 +652,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                         }
                         seriaPointCount++;
                     }
+                    pointCount = Math.Max(pointCount, seriaPointCount);
                 }
             }
                         
@@ -865,9 +867,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         private string getCurrencyPrefix(string measureUnique)
         {
             string symbol = string.Empty;
-            // The lookup key is the measure unique name with "prefix" appended. The callers in
-            // this class pass the literal text "measureUnique", so the key looked up is
-            // "measureUniqueprefix".
+            // The lookup key is the measure unique name with "prefix" appended.
             if (MeasureCurrencySymbols.ContainsKey(measureUnique + "prefix"))
             {
                 symbol = MeasureCurrencySymbols[measureUnique + "prefix"];

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
@@ -300,7 +301,10 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             }
 
 
-            _connString = "Data Source=" + _server + ";Catalog=" + _OLAPDatabase + ";";
+            DbConnectionStringBuilder connBuilder = new DbConnectionStringBuilder();
+            connBuilder["Data Source"] = _server;
+            connBuilder["Catalog"] = _OLAPDatabase;
+            _connString = connBuilder.ConnectionString;
 
            
         }
@@ -326,7 +330,10 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
         void RunAnalysis()
         {
-            bool cacheExists = foundFromCache(_frameControlID);
+            // A cached cell set answers only the same query of the same chart.
+            string cacheKey = string.Join("|", _frameControlID, _connString, _cubeName, _categoryLevelUnique, _seriesLevelUnique, _measureUnique,
+                _filters, _enableSorting, _ascSorting, _sortSeriesLevelUnique, _showTop, _hideEmpty);
+            bool cacheExists = foundFromCache(cacheKey);
           
             if (_runAnalysis)
             {
@@ -357,11 +364,11 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 {
                     if (!_previewOnPage || _changeCaching)
                     {
-                        HttpContext.Current.Cache.Remove(_frameControlID);
+                        HttpContext.Current.Cache.Remove(cacheKey);
 
                         if (_caching > 0)
                         {
-                            HttpContext.Current.Cache.Add(_frameControlID, OLAPCellSet,
+                            HttpContext.Current.Cache.Add(cacheKey, OLAPCellSet,
                             null,
                             System.Web.Caching.Cache.NoAbsoluteExpiration,
                             new TimeSpan(0, _caching, 0),
@@ -372,16 +379,17 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             }
         }
         
-        bool foundFromCache(string _frameControlID)
+        bool foundFromCache(string cacheKey)
         {
             if (_masterChart == true)
             {
                 return false;
             }
 
-            if (System.Web.HttpContext.Current.Cache[_frameControlID] != null)
+            object cached = System.Web.HttpContext.Current.Cache[cacheKey];
+            if (cached != null)
             {
-                OLAPCellSet = (CellSet)Cache[_frameControlID];
+                OLAPCellSet = (CellSet)cached;
                 return true;
             }
             else

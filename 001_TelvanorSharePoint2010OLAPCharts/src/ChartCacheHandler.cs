@@ -20,11 +20,12 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         {                     
                    
             string key = context.Request.QueryString["ImageCacheKey"];
-            if (!string.IsNullOrEmpty(key) && context.Cache[key] != null)
+            object cached = string.IsNullOrEmpty(key) ? null : context.Cache[key];
+            if (cached != null)
             {
                 
                 context.Response.ContentType = "image/png";
-                Byte[] image = ((MemoryStream)context.Cache[key]).ToArray(); 
+                Byte[] image = ((MemoryStream)cached).ToArray(); 
                 context.Response.BinaryWrite(image);
             }
         }

@@ -44,7 +44,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 {
                     SetSubcube(Filters, conn);
                 }
-                string categoryAxisMDX = CategoryLevelUnique;
+                string categoryAxisMDX = Utils.CheckUniqueName(CategoryLevelUnique);
 
                 if (this.EnableSorting)
                 {
@@ -67,15 +67,15 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 AdomdCommand cmd;
                 if (string.IsNullOrEmpty(SeriesLevelUnique))
                 {
-                    mdx = @"Select " + nonEmpty + @" {" + MeasureUnique + @"} on columns
+                    mdx = @"Select " + nonEmpty + @" {" + Utils.CheckUniqueName(MeasureUnique) + @"} on columns
                                 , " + nonEmpty + @" {" + categoryAxisMDX + @"}
-                                ON ROWS  FROM [" + CubeName + @"]";
+                                ON ROWS  FROM [" + CubeName.Replace("]", "]]") + @"]";
                 }
                 else
                 {
-                    mdx = @"Select " + nonEmpty + @" {" + SeriesLevelUnique + @"} on columns
+                    mdx = @"Select " + nonEmpty + @" {" + Utils.CheckUniqueName(SeriesLevelUnique) + @"} on columns
                             , " + nonEmpty + @" {" + categoryAxisMDX + @"}
-                                ON ROWS  FROM [" + CubeName + @"] Where " + MeasureUnique;
+                                ON ROWS  FROM [" + CubeName.Replace("]", "]]") + @"] Where " + Utils.CheckUniqueName(MeasureUnique);
                 }
                 cmd = conn.CreateCommand();
                 cmd.CommandText = mdx;
@@ -90,7 +90,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             StringBuilder sb = new StringBuilder();
 
             string[] fils = filters.Split('@');
-            sb.AppendLine("CREATE SUBCUBE [" + this.CubeName + "] AS ( ");
+            sb.AppendLine("CREATE SUBCUBE [" + this.CubeName.Replace("]", "]]") + "] AS ( ");
             for (int i = 0; i < fils.Length; i++)
             {
                 if (i > 0)
@@ -101,14 +101,14 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 string memberUniqueName = arrFil[2];
                 memberUniqueName = memberUniqueName.TrimEnd(',');
                 memberUniqueName = memberUniqueName.Replace(",,", ",");
-                sb.AppendLine("SELECT ( { " + memberUniqueName + " } ) ON COLUMNS");
+                sb.AppendLine("SELECT ( { " + Utils.CheckUniqueName(memberUniqueName, true) + " } ) ON COLUMNS");
             }
-            sb.AppendLine("FROM [" + this.CubeName + "]");
+            sb.AppendLine("FROM [" + this.CubeName.Replace("]", "]]") + "]");
             sb.Append(')', fils.Length);
             AdomdCommand cmd = conn.CreateCommand();
             cmd.CommandText = sb.ToString();
             cmd.ExecuteNonQuery();
-            cmd.CommandText = "Refresh cube [" + this.CubeName + "]";
+            cmd.CommandText = "Refresh cube [" + this.CubeName.Replace("]", "]]") + "]";
             cmd.ExecuteNonQuery();
         }
 
@@ -127,12 +127,12 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             if (!string.IsNullOrEmpty(seriesLevelUnique)
                     && this.MeasureUnique != seriesLevelUnique)
             {
-                mdx = "ORDER({ " + mdx + "},(" + this.MeasureUnique + ", "+
-                    seriesLevelUnique + ")," + orderFlag + " )";
+                mdx = "ORDER({ " + mdx + "},(" + Utils.CheckUniqueName(this.MeasureUnique) + ", "+
+                    Utils.CheckUniqueName(seriesLevelUnique) + ")," + orderFlag + " )";
             }
             else
             {
-                mdx = "ORDER({ " + mdx + "},(" + this.MeasureUnique + "),"
+                mdx = "ORDER({ " + mdx + "},(" + Utils.CheckUniqueName(this.MeasureUnique) + "),"
                     + orderFlag + " )";
             }
 
@@ -141,7 +141,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
         string ShowTopCategories(string categoryAxisMDX)
         {
-            categoryAxisMDX = " TOPCOUNT(" + categoryAxisMDX + ", " + this.ShowTop + ")";
+            categoryAxisMDX = " TOPCOUNT(" + categoryAxisMDX + ", " + Convert.ToInt32(this.ShowTop) + ")";
             return categoryAxisMDX;
         }
 

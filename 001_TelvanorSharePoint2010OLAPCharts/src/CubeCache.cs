@@ -199,24 +199,25 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         /// <summary>
         /// Gets the dimensions.
         /// </summary>
+        /// <param name="connString">Connection string.</param>
         /// <param name="cubeName">Name of the cube.</param>
         /// <returns>DataTable of cube dimensions.</returns>
-        public static DataTable GetDimensions(string cubeName)
+        public static DataTable GetDimensions(string connString, string cubeName)
         {
-            if (HttpContext.Current.Cache[cubeName + "Dimensions"] != null)
-                return (DataTable)HttpContext.Current.Cache[cubeName + "Dimensions"];
+            if (HttpContext.Current.Cache[connString + cubeName + "Dimensions"] != null)
+                return (DataTable)HttpContext.Current.Cache[connString + cubeName + "Dimensions"];
 
             AdomdRestrictionCollection restricts = new AdomdRestrictionCollection();
             restricts.Add(new AdomdRestriction("CUBE_NAME", cubeName));
 
             DataSet dataSet;
-            using (AdomdConnection connection = getConnection(cubeName))
+            using (AdomdConnection connection = getConnection(connString))
             {
                 connection.Open();
                 dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_DIMENSIONS", restricts);
                 if (ConfigurationManager.AppSettings["Telvanor_OLAPCharts_EnableCache"] == "1")
                 {
-                    HttpContext.Current.Cache.Add(cubeName + "Dimensions", dataSet.Tables[0], null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                    HttpContext.Current.Cache.Add(connString + cubeName + "Dimensions", dataSet.Tables[0], null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                 }
             }
             return dataSet.Tables[0];
@@ -555,9 +556,10 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         /// <summary>
         /// Gets last update time of the cube.
         /// </summary>
+        /// <param name="connString">Connection string.</param>
         /// <param name="cubeName">Name of the cube.</param>
         /// <returns>Last schema update time, or null.</returns>
-        public static DateTime? GetCubeLastUpdateTime(string cubeName)
+        public static DateTime? GetCubeLastUpdateTime(string connString, string cubeName)
         {
             DateTime? result = null;
             
@@ -566,14 +568,14 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             restricts.Add(cubeRestric);
 
             DataSet dataSet;
-            using (AdomdConnection connection = getConnection(cubeName))
+            using (AdomdConnection connection = getConnection(connString))
             {
                 connection.Open();
                 dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_CUBES", restricts);
 
                 
             }
-            if(dataSet.Tables.Count > 0)
+            if(dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0)
                 if (dataSet.Tables[0].Rows[0]["LAST_SCHEMA_UPDATE"] != DBNull.Value)
                 {
                     result = Convert.ToDateTime(dataSet.Tables[0].Rows[0]["LAST_SCHEMA_UPDATE"]);

@@ -14,6 +14,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
     using System.Web.Script;
     using System.Web.Script.Services;
     using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Utilities;
     using Microsoft.SharePoint.WebPartPages;
     using System.Web.Caching;
 
@@ -239,6 +240,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         {
             SPWeb site = null;
             SPSite curSite = null;
+            SPLimitedWebPartManager manager = null;
             try
             {
                 curSite = SPContext.Current.Site;
@@ -246,11 +248,14 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 curSite.AllowUnsafeUpdates = true;
                 site.AllowUnsafeUpdates = true;
 
-                // Solving 403 on set personal properties with Web Methods.
-                HttpContext.Current.Items["FormDigestValidated"] = true;
+                // The request must carry the form digest of the page it comes from.
+                if (!SPUtility.ValidateFormDigest())
+                {
+                    throw new UnauthorizedAccessException("The security validation for this page is invalid.");
+                }
 
                 SPFile spFile = site.GetFile(PageURL);
-                SPLimitedWebPartManager manager = spFile.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+                manager = spFile.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
 
                 WebPart myWP = manager.WebParts[webPartID];
                 ((TelvanorOLAPChart2010)myWP).Server = null;
@@ -417,6 +422,11 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             {
                 site.AllowUnsafeUpdates = false;
                 curSite.AllowUnsafeUpdates = false;
+                if (manager != null)
+                {
+                    manager.Web.Dispose();
+                    manager.Dispose();
+                }
             }
             return "ok";
         }

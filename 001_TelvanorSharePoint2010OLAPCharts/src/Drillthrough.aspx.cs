@@ -57,7 +57,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             }
             catch (Exception ex)
             {
-                Response.Write("Error message: " + ex.Message);
+                Response.Write("Error message: " + HttpUtility.HtmlEncode(ex.Message));
                 Response.End();
             }
         }
@@ -218,7 +218,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                  bf.HeaderText=column.ColumnName;
                  bf.DataField=column.ColumnName;
                  bf.SortExpression=column.ColumnName;
-                 bf.HtmlEncode=false;
+                 bf.HtmlEncode=true;
 
                  GridView1.Columns.Add(bf);
            }
@@ -250,7 +250,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 string memberUniqueName = arrFil[2];
                 memberUniqueName = memberUniqueName.TrimEnd(',');
                 memberUniqueName = memberUniqueName.Replace(",,", ",");
-                sb.AppendLine("SELECT ( { " + memberUniqueName + " } ) ON COLUMNS");
+                sb.AppendLine("SELECT ( { " + Utils.CheckUniqueName(memberUniqueName, true) + " } ) ON COLUMNS");
             }
             sb.AppendLine("FROM " + QuotedCubeName());
             sb.Append(')', fils.Length);
@@ -267,15 +267,15 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             mdx.Append ("DRILLTHROUGH MAXROWS 1000 Select  ( ");
             if (!string.IsNullOrEmpty(_categoryLevelUnique))
             {
-                mdx.Append(_categoryLevelUnique + ", ");
+                mdx.Append(Utils.CheckUniqueName(_categoryLevelUnique) + ", ");
             }
 
             if (!string.IsNullOrEmpty(_seriesLevelUnique)
                 && _seriesLevelUnique != _measureUnique)
             {
-                mdx.Append(_seriesLevelUnique + ", ");
+                mdx.Append(Utils.CheckUniqueName(_seriesLevelUnique) + ", ");
             }
-            mdx.Append(_measureUnique);
+            mdx.Append(Utils.CheckUniqueName(_measureUnique));
             mdx.Append(" ) on 0 From " + QuotedCubeName());
 
 
@@ -300,7 +300,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
         string getSpecificLevelSyntax(string levelUnique)
         {
-            string[] arrLevelSections = levelUnique.Split('.');
+            string[] arrLevelSections = Utils.CheckUniqueName(levelUnique).Split('.');
             string syntax = null;
             if (arrLevelSections.Length == 3)
             {

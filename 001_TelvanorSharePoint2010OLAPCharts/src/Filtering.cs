@@ -41,11 +41,11 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                         + "<img onmouseover='this.style.cursor=\"hand\"' onmouseout='this.style.cursor=\"default\"'"
                         + " src='/_layouts/DalteLor/Images/minus.gif' border='0' align='absmiddle' "
                         + "onclick='filterExpandCollapse(this);'>"
-                        + "&nbsp;<input type='checkbox' id='f_" + row["MEMBER_UNIQUE_NAME"].ToString()
-                        + "' name='FCB_" + hierarchy + "' title='" + row["MEMBER_NAME"].ToString()
-                        + "'>&nbsp;" + row["MEMBER_NAME"].ToString() + "</td>");
+                        + "&nbsp;<input type='checkbox' id='f_" + Encode(row["MEMBER_UNIQUE_NAME"].ToString())
+                        + "' name='FCB_" + Encode(hierarchy) + "' title='" + Encode(row["MEMBER_NAME"].ToString())
+                        + "'>&nbsp;" + Encode(row["MEMBER_NAME"].ToString()) + "</td>");
                     tableStructure.AppendLine("</tr>");
-                    tableStructure.AppendLine("<tr ><td style='width:15px' nowrap>&nbsp;</td><td id='ChildMembers_" + row["MEMBER_UNIQUE_NAME"].ToString() + "'>ROOTFILTER</td></tr>");
+                    tableStructure.AppendLine("<tr ><td style='width:15px' nowrap>&nbsp;</td><td id='ChildMembers_" + Encode(row["MEMBER_UNIQUE_NAME"].ToString()) + "'>ROOTFILTER</td></tr>");
                 }
 
                 tableStructure.AppendLine("</table>");
@@ -69,12 +69,12 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 {
                     branches.AppendLine("&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;");
                 }
-                branches.AppendLine("<input type='checkbox' id='f_" + row["MEMBER_UNIQUE_NAME"].ToString()
-                            + "' name='FCB_" + hierarchy + "' title='" + row["MEMBER_NAME"].ToString()
-                            + "'>&nbsp;" + row["MEMBER_NAME"].ToString() + "</td></tr>");
+                branches.AppendLine("<input type='checkbox' id='f_" + Encode(row["MEMBER_UNIQUE_NAME"].ToString())
+                            + "' name='FCB_" + Encode(hierarchy) + "' title='" + Encode(row["MEMBER_NAME"].ToString())
+                            + "'>&nbsp;" + Encode(row["MEMBER_NAME"].ToString()) + "</td></tr>");
 
                 branches.AppendLine("<tr style='display:none'><td style='width:15px' nowrap>&nbsp;</td>"
-                    + "<td id='ChildMembers_" + row["MEMBER_UNIQUE_NAME"].ToString() + "' nowrap></td></tr>");
+                    + "<td id='ChildMembers_" + Encode(row["MEMBER_UNIQUE_NAME"].ToString()) + "' nowrap></td></tr>");
             }
             branches.AppendLine("</table>");
             if (levelNumber == 0)
@@ -84,6 +84,14 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             }
             else
                 return branches.ToString();
+        }
+
+        /// <summary>
+        /// Encodes a name for the member tree's HTML text and its quoted attributes.
+        /// </summary>
+        static string Encode(string value)
+        {
+            return System.Web.HttpUtility.HtmlEncode(value).Replace("'", "&#39;");
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using Microsoft.SharePoint;
 
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Net.NetworkInformation;
 
 
@@ -83,6 +84,24 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             }
             string[] elementArray = fullElement.Split('&');
             return elementArray[1].Replace("[", "").Replace("]", "");
+        }
+
+        // Bracketed parts only, "]]" standing for a bracket inside a part: "[Date].[Calendar].[Year].&[2025]".
+        const string uniqueName = @"\[([^\]]|\]\])*\]((\.&?|&)\[([^\]]|\]\])*\])*";
+        static readonly Regex oneUniqueName = new Regex(@"^\s*" + uniqueName + @"\s*$");
+        static readonly Regex uniqueNameList = new Regex(@"^\s*" + uniqueName + @"(\s*,\s*" + uniqueName + @")*\s*$");
+
+        /// <summary>
+        /// Returns the given unique name (or, with list, comma list of unique names) for an MDX
+        /// statement; any other text is refused, so that a request value cannot add MDX of its own.
+        /// </summary>
+        internal static string CheckUniqueName(string name, bool list = false)
+        {
+            if (name == null || !(list ? uniqueNameList : oneUniqueName).IsMatch(name))
+            {
+                throw new ArgumentException("Not a unique name: " + name);
+            }
+            return name;
         }
 
         internal static string getTableValue(System.Data.DataTable table, string firstColumnValue, string column)

@@ -125,7 +125,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         internal SPWeb(Guid id)
         {
@@ -137,22 +137,29 @@ namespace Microsoft.SharePoint
 
         public SPFile GetFile(string strUrl)
         {
-            return new SPFile(strUrl);
+            return new SPFile(strUrl, ID);
+        }
+
+        public void Dispose()
+        {
         }
     }
 
     public class SPFile
     {
         readonly string _url;
+        readonly Guid _webId;
 
-        internal SPFile(string url)
+        internal SPFile(string url, Guid webId)
         {
             _url = url;
+            _webId = webId;
         }
 
+        /// <summary>The page's web part manager, with a web object of its own.</summary>
         public SPLimitedWebPartManager GetLimitedWebPartManager(PersonalizationScope scope)
         {
-            return new SPLimitedWebPartManager(_url);
+            return new SPLimitedWebPartManager(_url, new SPWeb(_webId));
         }
     }
 }

@@ -12,14 +12,21 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint.WebPartPages
 {
-    public class SPLimitedWebPartManager
+    public class SPLimitedWebPartManager : IDisposable
     {
         readonly string _page;
 
-        internal SPLimitedWebPartManager(string url)
+        internal SPLimitedWebPartManager(string url, SPWeb web)
         {
+            Web = web;
             Uri absolute;
             _page = (Uri.TryCreate(url, UriKind.Absolute, out absolute) ? absolute.AbsolutePath : url).ToLowerInvariant();
+        }
+
+        public SPWeb Web { get; private set; }
+
+        public void Dispose()
+        {
         }
 
         static string StorePath
