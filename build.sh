@@ -33,7 +33,9 @@ case "${1:-}" in
     packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
     runner=$packages/xunit.runner.console/2.9.3/tools/net472
     set +e
-    mono "$runner/xunit.console.exe" tests/bin/Release/Telvanor.Tests.dll -noshadow -parallel none | tee out/test.log
+    # The setup's install step is a window: without a display the tests run under Xvfb.
+    xvfb=""; [ -n "${DISPLAY:-}" ] || xvfb="xvfb-run -a"
+    $xvfb mono "$runner/xunit.console.exe" tests/bin/Release/Telvanor.Tests.dll -noshadow -parallel none | tee out/test.log
     status=${PIPESTATUS[0]}
     set -e
     totals=$(grep -E '^=== TEST EXECUTION SUMMARY|Total: ' out/test.log | tail -1)

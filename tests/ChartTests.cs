@@ -156,7 +156,7 @@ namespace Telvanor.Tests
                 form1 = new System.Web.UI.HtmlControls.HtmlForm();
             }
 
-            public CellSet Load(string query)
+            public CellSet Run(string query)
             {
                 HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/_layouts/DalteLor/ChartAnalysis.aspx", query), new HttpResponse(TextWriter.Null));
                 ProcessRequest(HttpContext.Current);
@@ -168,9 +168,9 @@ namespace Telvanor.Tests
         public void ChartPageServesACachedCellSetOnlyToTheSameQuery()
         {
             string query = "RunAnalysis=1&Server=localhost&OLAPDatabase=SalesDemo&CubeName=Sales&ClientControlID=cachedFrame&Caching=5&CategoryLevelUnique=";
-            CellSet categories = new ChartPage().Load(query + "[Product].[Product Categories].[Category]");
-            Assert.Equal("North", new ChartPage().Load(query + "[Region].[Region].[Region]").Axes[1].Set.Tuples[0].Members[0].Caption);
-            Assert.Same(categories, new ChartPage().Load(query + "[Product].[Product Categories].[Category]"));
+            CellSet categories = new ChartPage().Run(query + "[Product].[Product Categories].[Category]");
+            Assert.Equal("North", new ChartPage().Run(query + "[Region].[Region].[Region]").Axes[1].Set.Tuples[0].Members[0].Caption);
+            Assert.Same(categories, new ChartPage().Run(query + "[Product].[Product Categories].[Category]"));
         }
 
         [Fact]

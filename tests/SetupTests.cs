@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
@@ -93,6 +95,26 @@ namespace Telvanor.Tests
             ManageWebConfig.InstallLicenseKey("KEY-1", "8080");
             Assert.True(ManageWebConfig.isLicensed("8080"));
             Assert.Equal("KEY-1", (string)Config().Descendants("add").Single(a => (string)a.Attribute("key") == "Telvanor_OLAPCharts_LicenseKey").Attribute("value"));
+        }
+
+        [Fact]
+        public void InstallStepListsTheWebApplicationsThatHaveASiteCollection()
+        {
+            XDocument farm = XDocument.Load("farm.xml");
+            farm.Root.AddFirst(new XElement("webApplication", new XAttribute("id", Guid.NewGuid()), new XAttribute("url", "http://localhost:7070"),
+                new XAttribute("port", "7070"), new XAttribute("appPool", "SharePoint - 7070")));
+            farm.Save("farm.xml");
+            string[] items = null;
+            // A failed listing shows a modal message box, so the step is made on a thread of its own.
+            Thread thread = new Thread(() =>
+            {
+                using (frm07Install install = new frm07Install())
+                    items = ((ComboBox)install.Controls.Find("ddlSiteCollections", true)[0]).Items.Cast<object>().Select(i => i.ToString()).ToArray();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000), "The install step is still loading its list.");
+            Assert.Equal(new[] { "-", "http://localhost:8080" }, items);
         }
 
         [Fact]

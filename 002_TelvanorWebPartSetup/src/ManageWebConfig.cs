@@ -471,7 +471,7 @@ namespace Telvanor.WebPart.Setup
             doc.Load("C:\\inetpub\\wwwroot\\wss\\VirtualDirectories\\80\\web2.config");
             XmlNodeList nodes = doc.SelectNodes("appSettings/add[@key='ChartImageHandler']");
 
-            XDocument xd = new XDocument("C:\\inetpub\\wwwroot\\wss\\VirtualDirectories\\80\\web.config");
+            XDocument xd = XDocument.Load("C:\\inetpub\\wwwroot\\wss\\VirtualDirectories\\80\\web.config");
             var result = from e in xd.Elements("add")
                          select e;
 

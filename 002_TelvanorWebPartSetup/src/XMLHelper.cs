@@ -46,7 +46,7 @@ namespace Telvanor.WebPart.Setup
             val = val.Replace(":", "_");
             val = val.Replace("/", "_");
 
-            val = SecurityElement.Escape(val);                      
+            val = XmlConvert.EncodeName(val);                      
 
             // val is never null here since Replace would already have thrown; only an empty name
             // reaches this, and CreateElement rejects an empty name.

@@ -81,12 +81,14 @@ namespace Telvanor.WebPart.Setup
                     }
 
                 }
-                // Reached only without an exception; on failure the cursor stays as it was.
-                this.Cursor = Cursors.Default;
             }
             catch (Exception err)
             {
                 MessageBox.Show(err.Message, "Licensing", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                this.Cursor = Cursors.Default;
             }
         }
 
@@ -154,7 +156,7 @@ namespace Telvanor.WebPart.Setup
 
         /// <summary>
         /// Lists one URL per non-central-administration web application, taken from its first site
-        /// collection, after a "-" placeholder.
+        /// collection, after a "-" placeholder; a web application without site collections is left out.
         /// </summary>
         void LoadSiteCollections()
         {
@@ -163,10 +165,8 @@ namespace Telvanor.WebPart.Setup
                 ddlSiteCollections.Items.Add("-");
                 foreach (SPWebApplication waa in SPWebService.ContentService.WebApplications)
                 {
-                    if (!waa.IsAdministrationWebApplication)
+                    if (!waa.IsAdministrationWebApplication && waa.Sites.Count > 0)
                     {
-                        // Sites[0] throws for a web application with no site collections, which
-                        // ends the whole listing loop early.
                         SPSite sp = waa.Sites[0];
                         ddlSiteCollections.Items.Add(sp.Url);
                         sp.Dispose();
@@ -301,16 +301,14 @@ namespace Telvanor.WebPart.Setup
                     }
                 }
 
-                ss.Dispose();
-
                 //Step 1
                 Boolean upd = ManageWebConfig.InstallWebConfig1(waa);
                 // Gives the first web.config change time to apply before the second step reads the
                 // web application again.
                 System.Threading.Thread.Sleep(5000); //5 seconds
                 
-                // Reads WebApplication from the site after it was disposed above.
                 waa = ss.WebApplication;
+                ss.Dispose();
                 upd = ManageWebConfig.InstallWebConfig2(waa);
 
                 // InstallWebConfig2 returns true when it changed web.config; only the second
@@ -360,12 +358,13 @@ namespace Telvanor.WebPart.Setup
                                 where s.Id.ToString() == "278a14a6-594c-4092-911a-9a643302df63"
                                        select s);
 
-                // Returning here leaves the site undisposed and the buttons unchanged, although
-                // the feature was already removed.
+                // Returning here leaves the buttons unchanged, although the feature was already
+                // removed.
                 if (solution.Count() == 0)
                 {
                     this.addMsg("Solution was not found.");
                     this.addMsg("Abort.");
+                    ss.Dispose();
                     return;
                 }
 
@@ -502,10 +501,13 @@ namespace Telvanor.WebPart.Setup
             iisreset.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
             iisreset.Start();
             iisreset.WaitForExit();
-            // The exit code is read but never checked, so a failed recycle is still reported as
-            // done.
+            // A failed recycle is raised, so that it is not reported as done.
             int result = iisreset.ExitCode;        
             iisreset.Close();        
+            if (result != 0)
+            {
+                throw new Exception("Recycling the application pool " + poolName + " failed (appcmd exit code " + result + ").");
+            }
         }
 
         /// <summary>

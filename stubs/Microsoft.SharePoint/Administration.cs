@@ -217,6 +217,11 @@ namespace Microsoft.SharePoint.Administration
             _webApplicationId = webApplicationId;
         }
 
+        public int Count
+        {
+            get { return FarmFile.WebApplication(FarmFile.Load(), _webApplicationId).Elements("site").Count(); }
+        }
+
         public SPSite this[int index]
         {
             get
