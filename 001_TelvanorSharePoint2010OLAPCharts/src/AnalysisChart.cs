@@ -277,14 +277,8 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         }
         private void setChartAreas()
         {
-            int h = 400;
-            int w = 500;
-
-            h = ClientHeight;
-            w = ClientWidth;
-
-            _analysisChart.Height = new Unit(h.ToString() + "px");
-            _analysisChart.Width = new Unit(w.ToString() + "px");            
+            _analysisChart.Height = new Unit(ClientHeight.ToString() + "px");
+            _analysisChart.Width = new Unit(ClientWidth.ToString() + "px");            
             
             // The area is named after Measure. setSingleSeries binds every series to this same
             // name and the title docks to it, so all three must use the same string.
@@ -546,9 +540,6 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                         MeasureUnique);
                     pointCount++;
 
-                    string seriaReal = realSeria;
-                    string seria = realSeria;
-                                        
                     if (!PrintView)
                     {
                         point.MapAreaAttributes = "onmouseup=\"raiseMenu('" + scriptArg(FrameControlID) + "','"
@@ -556,8 +547,8 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                                       + scriptArg(OLAPCellSet.Axes[1].Set.Tuples[countColumns].Members[0].LevelName) + "','"
                                       + scriptArg(title.Replace("'", ""))  + "','"
                                       + scriptArg(titleUnique) + "','"
-                                      + scriptArg(seria.Replace("'", ""))  + "','" 
-                                      + scriptArg(seriaReal) + "','" 
+                                      + scriptArg(realSeria.Replace("'", ""))  + "','" 
+                                      + scriptArg(realSeria) + "','" 
                                       + scriptArg(total.ToString().Replace(",", "@").Replace(".", "_"))  + "','" 
                                       + scriptArg(Measure) + "','" 
                                       + scriptArg(DrillUpLevel) + "','" 

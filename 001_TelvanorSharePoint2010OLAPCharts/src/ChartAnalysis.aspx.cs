@@ -34,9 +34,9 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         //Design-Time Properties
         int _clientHeight = 150;
         int _clientWidth = 300;
-        int _chartType = 10;
-        int _chartTheme = 4;
-        int _chartColorPallete = 12;
+        int _chartType = (int)SeriesChartType.Column;
+        int _chartTheme = (int)OLAPCharts.Theme.WhiteGradient;
+        int _chartColorPallete = (int)ChartColorPalette.BrightPastel;
 
 
         //Runtime Properties
@@ -137,12 +137,12 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
             if (Request.QueryString["MeasureTitle"] != null)
             {
-                _measure = Request.QueryString["MeasureTitle"]; ;
+                _measure = Request.QueryString["MeasureTitle"];
             }
 
             if (Request.QueryString["MeasureUnique"] != null)
             {
-                _measureUnique = Request.QueryString["MeasureUnique"]; ;
+                _measureUnique = Request.QueryString["MeasureUnique"];
             }
            
             if (Request.QueryString["RunAnalysis"] == "1")
@@ -404,10 +404,10 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         {
             if (_isLicensed == false)
             {
-                Literal ltrl2 = new Literal();
-                ltrl2.Text = "<span style='padding-left:2px;font-family:" + encodeAttribute(_fontName) + ";color:" + encodeAttribute(_fontColor) + ";font-size:" + encodeAttribute(_fontSize) + "pt'>" + Licensing.GetTrialHTML() + "</span>";
+                Literal ltrlTrial = new Literal();
+                ltrlTrial.Text = "<span style='padding-left:2px;font-family:" + encodeAttribute(_fontName) + ";color:" + encodeAttribute(_fontColor) + ";font-size:" + encodeAttribute(_fontSize) + "pt'>" + Licensing.GetTrialHTML() + "</span>";
 
-                form1.Controls.Add(ltrl2);
+                form1.Controls.Add(ltrlTrial);
             }
         
 
@@ -552,10 +552,10 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
             if (_isLicensed == false && !(form1.Controls[form1.Controls.Count - 1] is Literal))
             {
-                Literal ltrl2 = new Literal();
-                ltrl2.Text = "<span style='padding-left:2px;font-family:" + encodeAttribute(_fontName) + ";color:" + encodeAttribute(_fontColor) + ";font-size:" + encodeAttribute(_fontSize) + "pt'>" + Licensing.GetTrialHTML() + "</span>";
+                Literal ltrlTrial = new Literal();
+                ltrlTrial.Text = "<span style='padding-left:2px;font-family:" + encodeAttribute(_fontName) + ";color:" + encodeAttribute(_fontColor) + ";font-size:" + encodeAttribute(_fontSize) + "pt'>" + Licensing.GetTrialHTML() + "</span>";
 
-                form1.Controls.Add(ltrl2);
+                form1.Controls.Add(ltrlTrial);
             }
 
             form1.Controls.Add(tblMain);

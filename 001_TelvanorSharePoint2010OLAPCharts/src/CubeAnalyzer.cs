@@ -141,8 +141,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
         string ShowTopCategories(string categoryAxisMDX)
         {
-            categoryAxisMDX = " TOPCOUNT(" + categoryAxisMDX + ", " + Convert.ToInt32(this.ShowTop) + ")";
-            return categoryAxisMDX;
+            return " TOPCOUNT(" + categoryAxisMDX + ", " + Convert.ToInt32(this.ShowTop) + ")";
         }
 
 

@@ -14,8 +14,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
     {
         public static AdomdConnection getConnection(string connString)
         {
-            AdomdConnection cn = new AdomdConnection(connString);
-            return cn;
+            return new AdomdConnection(connString);
         }
 
         /// <summary>
@@ -67,7 +66,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = new AdomdConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_MEASUREGROUPS", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_MEASUREGROUPS", restricts);
 
                 if (ConfigurationManager.AppSettings["Telvanor_OLAPCharts_EnableCache"] == "1")
                 {
@@ -99,7 +98,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = new AdomdConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_MEASURES", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_MEASURES", restricts);
                 if (ConfigurationManager.AppSettings["Telvanor_OLAPCharts_EnableCache"] == "1")
                 {
                     HttpContext.Current.Cache.Add(connString + cubeName + "Measures", dataSet.Tables[0], null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
@@ -192,8 +191,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         /// <returns>Array of measures from given group.</returns>
         public static DataRow[] GetGroupMeasures(string connString, string cubeName, string measureGroup)
         {
-            DataRow[] rows = CubeCache.GetMeasures(connString, cubeName).Select("[MEASUREGROUP_NAME]= '" + EscapeFilterValue(measureGroup) + "'");
-            return rows;
+            return CubeCache.GetMeasures(connString, cubeName).Select("[MEASUREGROUP_NAME]= '" + EscapeFilterValue(measureGroup) + "'");
         }
 
         /// <summary>
@@ -214,7 +212,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = getConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_DIMENSIONS", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_DIMENSIONS", restricts);
                 if (ConfigurationManager.AppSettings["Telvanor_OLAPCharts_EnableCache"] == "1")
                 {
                     HttpContext.Current.Cache.Add(connString + cubeName + "Dimensions", dataSet.Tables[0], null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
@@ -241,7 +239,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = new AdomdConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_MEASUREGROUP_DIMENSIONS", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_MEASUREGROUP_DIMENSIONS", restricts);
             }
 
             return dataSet.Tables[0];
@@ -266,7 +264,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = new AdomdConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_HIERARCHIES", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_HIERARCHIES", restricts);
 
                 dataSet.Tables[0].DefaultView.Sort = "HIERARCHY_DISPLAY_FOLDER ASC";
 
@@ -290,8 +288,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         /// <returns>Array of dimension hierarchies.</returns>
         public static DataRow[] GetDimensionHierarchies(string connString, string cubeName, string dimension)
         {
-            DataRow[] rows = GetHierarchies(connString, cubeName).DefaultView.ToTable().Select("[DIMENSION_UNIQUE_NAME]= '" + EscapeFilterValue(dimension) + "'");
-            return rows;
+            return GetHierarchies(connString, cubeName).DefaultView.ToTable().Select("[DIMENSION_UNIQUE_NAME]= '" + EscapeFilterValue(dimension) + "'");
         }
 
         /// <summary>
@@ -315,7 +312,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = new AdomdConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_LEVELS", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_LEVELS", restricts);
 
                 if (ConfigurationManager.AppSettings["Telvanor_OLAPCharts_EnableCache"] == "1")
                 {
@@ -335,8 +332,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         /// <returns>Array of dimension levels.</returns>
         public static DataRow[] GetDimensionLevels(string connString, string cubeName, string dimensionUnique)
         {
-            DataRow[] rows = CubeCache.GetLevels(connString, cubeName).Select("[DIMENSION_UNIQUE_NAME]= '" + EscapeFilterValue(dimensionUnique) + "'");
-            return rows;
+            return CubeCache.GetLevels(connString, cubeName).Select("[DIMENSION_UNIQUE_NAME]= '" + EscapeFilterValue(dimensionUnique) + "'");
         }
 
         /// <summary>
@@ -348,8 +344,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         /// <returns>Array of levels.</returns>
         public static DataRow[] GetHierarchyLevels(string connString, string cubeName, string hierarchy)
         {
-            DataRow[] rows = GetLevels(connString, cubeName).Select("[HIERARCHY_UNIQUE_NAME]= '" + EscapeFilterValue(hierarchy) + "'");
-            return rows;
+            return GetLevels(connString, cubeName).Select("[HIERARCHY_UNIQUE_NAME]= '" + EscapeFilterValue(hierarchy) + "'");
         }
 
         /// <summary>
@@ -571,7 +566,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
             using (AdomdConnection connection = getConnection(connString))
             {
                 connection.Open();
-                dataSet = (DataSet)connection.GetSchemaDataSet("MDSCHEMA_CUBES", restricts);
+                dataSet = connection.GetSchemaDataSet("MDSCHEMA_CUBES", restricts);
 
                 
             }

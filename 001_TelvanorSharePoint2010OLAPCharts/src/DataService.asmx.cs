@@ -39,8 +39,6 @@ namespace Telvanor.SharePoint2010.OLAPCharts
 
             try
             {
-                CubeAnalyzer cubeAnalyzer = new CubeAnalyzer();
-
                 // If the measure is empty
                 if (measure == string.Empty || measure == null || measure == "null" || measure == "undefined")
                 {
@@ -257,158 +255,158 @@ namespace Telvanor.SharePoint2010.OLAPCharts
                 SPFile spFile = site.GetFile(PageURL);
                 manager = spFile.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
 
-                WebPart myWP = manager.WebParts[webPartID];
-                ((TelvanorOLAPChart2010)myWP).Server = null;
-                ((TelvanorOLAPChart2010)myWP).CubeName = null;
-                ((TelvanorOLAPChart2010)myWP).OLAPDatabase = null;
-                ((TelvanorOLAPChart2010)myWP).SeriesLevelUnique = null;
-                ((TelvanorOLAPChart2010)myWP).CategoryLevelUnique = null;
-                ((TelvanorOLAPChart2010)myWP).SeriesLevelTitle = null;
-                ((TelvanorOLAPChart2010)myWP).CategoryLevelTitle = null;
-                ((TelvanorOLAPChart2010)myWP).MeasureUnique = null;
-                ((TelvanorOLAPChart2010)myWP).MeasureTitle = null;
-                ((TelvanorOLAPChart2010)myWP).ChartType = null;
-                ((TelvanorOLAPChart2010)myWP).ChartColorPallete = null;
-                ((TelvanorOLAPChart2010)myWP).PieDetails = null;
-                ((TelvanorOLAPChart2010)myWP).ChartTheme = null;
-                ((TelvanorOLAPChart2010)myWP).FontName = null;
-                ((TelvanorOLAPChart2010)myWP).FontSize = null;
-                ((TelvanorOLAPChart2010)myWP).FontColor = null;
-                ((TelvanorOLAPChart2010)myWP).LegendOptions = null;
-                ((TelvanorOLAPChart2010)myWP).SortSeriesLevelUnique = null;
-                ((TelvanorOLAPChart2010)myWP).EnableSorting = false;
-                ((TelvanorOLAPChart2010)myWP).AscSorting = false;
-                ((TelvanorOLAPChart2010)myWP).Enable3D = false;
-                ((TelvanorOLAPChart2010)myWP).ShowValues = false;
-                ((TelvanorOLAPChart2010)myWP).HideFilters = false;
-                ((TelvanorOLAPChart2010)myWP).HideCategoryTitle = false;
-                ((TelvanorOLAPChart2010)myWP).HideEmpty = false;
-                ((TelvanorOLAPChart2010)myWP).HideMeasureTitle = false;
-                ((TelvanorOLAPChart2010)myWP).ShowTop = 0;
-                ((TelvanorOLAPChart2010)myWP).DrillthroughMembers = null;
-                ((TelvanorOLAPChart2010)myWP).Filters = null;
-                ((TelvanorOLAPChart2010)myWP).Caching = 0;
+                TelvanorOLAPChart2010 myWP = (TelvanorOLAPChart2010)manager.WebParts[webPartID];
+                myWP.Server = null;
+                myWP.CubeName = null;
+                myWP.OLAPDatabase = null;
+                myWP.SeriesLevelUnique = null;
+                myWP.CategoryLevelUnique = null;
+                myWP.SeriesLevelTitle = null;
+                myWP.CategoryLevelTitle = null;
+                myWP.MeasureUnique = null;
+                myWP.MeasureTitle = null;
+                myWP.ChartType = null;
+                myWP.ChartColorPallete = null;
+                myWP.PieDetails = null;
+                myWP.ChartTheme = null;
+                myWP.FontName = null;
+                myWP.FontSize = null;
+                myWP.FontColor = null;
+                myWP.LegendOptions = null;
+                myWP.SortSeriesLevelUnique = null;
+                myWP.EnableSorting = false;
+                myWP.AscSorting = false;
+                myWP.Enable3D = false;
+                myWP.ShowValues = false;
+                myWP.HideFilters = false;
+                myWP.HideCategoryTitle = false;
+                myWP.HideEmpty = false;
+                myWP.HideMeasureTitle = false;
+                myWP.ShowTop = 0;
+                myWP.DrillthroughMembers = null;
+                myWP.Filters = null;
+                myWP.Caching = 0;
 
                 if (!string.IsNullOrEmpty(Server))
                 {
-                    ((TelvanorOLAPChart2010)myWP).Server = Server;
+                    myWP.Server = Server;
                 }
                 if (!string.IsNullOrEmpty(CubeName))
                 {
-                    ((TelvanorOLAPChart2010)myWP).CubeName = CubeName;
+                    myWP.CubeName = CubeName;
                 }
                 if (!string.IsNullOrEmpty(OLAPDatabase))
                 {
-                    ((TelvanorOLAPChart2010)myWP).OLAPDatabase = OLAPDatabase;
+                    myWP.OLAPDatabase = OLAPDatabase;
                 }
                 if (!string.IsNullOrEmpty(SeriesLevelUnique))
                 {
-                    ((TelvanorOLAPChart2010)myWP).SeriesLevelUnique = SeriesLevelUnique;
+                    myWP.SeriesLevelUnique = SeriesLevelUnique;
                 }
                 if (!string.IsNullOrEmpty(CategoryLevelUnique))
                 {
-                    ((TelvanorOLAPChart2010)myWP).CategoryLevelUnique = CategoryLevelUnique;
+                    myWP.CategoryLevelUnique = CategoryLevelUnique;
                 }
                 if (!string.IsNullOrEmpty(SeriesLevelTitle))
                 {
-                    ((TelvanorOLAPChart2010)myWP).SeriesLevelTitle = SeriesLevelTitle;
+                    myWP.SeriesLevelTitle = SeriesLevelTitle;
                 }
                 if (!string.IsNullOrEmpty(CategoryLevelTitle))
                 {
-                    ((TelvanorOLAPChart2010)myWP).CategoryLevelTitle = CategoryLevelTitle;
+                    myWP.CategoryLevelTitle = CategoryLevelTitle;
                 }
                 if (!string.IsNullOrEmpty(MeasureUnique))
                 {
-                    ((TelvanorOLAPChart2010)myWP).MeasureUnique = MeasureUnique;
+                    myWP.MeasureUnique = MeasureUnique;
                 }
                 if (!string.IsNullOrEmpty(MeasureTitle))
                 {
-                    ((TelvanorOLAPChart2010)myWP).MeasureTitle = MeasureTitle;
+                    myWP.MeasureTitle = MeasureTitle;
                 }
                 if (!string.IsNullOrEmpty(ChartType))
                 {
-                    ((TelvanorOLAPChart2010)myWP).ChartType = ChartType;
+                    myWP.ChartType = ChartType;
                 }
                 if (!string.IsNullOrEmpty(ChartColorPallete))
                 {
-                    ((TelvanorOLAPChart2010)myWP).ChartColorPallete = ChartColorPallete;
+                    myWP.ChartColorPallete = ChartColorPallete;
                 }
                 if (!string.IsNullOrEmpty(PieDetails))
                 {
-                    ((TelvanorOLAPChart2010)myWP).PieDetails = PieDetails;
+                    myWP.PieDetails = PieDetails;
                 }
                 if (!string.IsNullOrEmpty(ChartTheme))
                 {
-                    ((TelvanorOLAPChart2010)myWP).ChartTheme = ChartTheme;
+                    myWP.ChartTheme = ChartTheme;
                 }
                 if (!string.IsNullOrEmpty(FontName))
                 {
-                    ((TelvanorOLAPChart2010)myWP).FontName = FontName;
+                    myWP.FontName = FontName;
                 }
                 if (!string.IsNullOrEmpty(FontSize))
                 {
-                    ((TelvanorOLAPChart2010)myWP).FontSize = FontSize;
+                    myWP.FontSize = FontSize;
                 }
                 if (!string.IsNullOrEmpty(FontColor))
                 {
-                    ((TelvanorOLAPChart2010)myWP).FontColor = FontColor;
+                    myWP.FontColor = FontColor;
                 }
                 if (!string.IsNullOrEmpty(LegendOptions))
                 {
-                    ((TelvanorOLAPChart2010)myWP).LegendOptions = LegendOptions;
+                    myWP.LegendOptions = LegendOptions;
                 }
                 if (!string.IsNullOrEmpty(SortSeriesLevelUnique))
                 {
-                    ((TelvanorOLAPChart2010)myWP).SortSeriesLevelUnique = SortSeriesLevelUnique;
+                    myWP.SortSeriesLevelUnique = SortSeriesLevelUnique;
                 }
                 if (!string.IsNullOrEmpty(EnableSorting))
                 {
-                    ((TelvanorOLAPChart2010)myWP).EnableSorting = Convert.ToBoolean(EnableSorting);
+                    myWP.EnableSorting = Convert.ToBoolean(EnableSorting);
                 }
                 if (!string.IsNullOrEmpty(AscSorting))
                 {
-                    ((TelvanorOLAPChart2010)myWP).AscSorting = Convert.ToBoolean(AscSorting);
+                    myWP.AscSorting = Convert.ToBoolean(AscSorting);
                 }
                 if (!string.IsNullOrEmpty(Enable3D))
                 {
-                    ((TelvanorOLAPChart2010)myWP).Enable3D = Convert.ToBoolean(Enable3D);
+                    myWP.Enable3D = Convert.ToBoolean(Enable3D);
                 }
                 if (!string.IsNullOrEmpty(ShowValues))
                 {
-                    ((TelvanorOLAPChart2010)myWP).ShowValues = Convert.ToBoolean(ShowValues);
+                    myWP.ShowValues = Convert.ToBoolean(ShowValues);
                 }
                 if (!string.IsNullOrEmpty(HideFilters))
                 {
-                    ((TelvanorOLAPChart2010)myWP).HideFilters = Convert.ToBoolean(HideFilters);
+                    myWP.HideFilters = Convert.ToBoolean(HideFilters);
                 }
                 if (!string.IsNullOrEmpty(HideCategoryTitle))
                 {
-                    ((TelvanorOLAPChart2010)myWP).HideCategoryTitle = Convert.ToBoolean(HideCategoryTitle);
+                    myWP.HideCategoryTitle = Convert.ToBoolean(HideCategoryTitle);
                 }
                 if (!string.IsNullOrEmpty(HideEmpty))
                 {
-                    ((TelvanorOLAPChart2010)myWP).HideEmpty = Convert.ToBoolean(HideEmpty);
+                    myWP.HideEmpty = Convert.ToBoolean(HideEmpty);
                 }
                 if (!string.IsNullOrEmpty(HideMeasureTitle))
                 {
-                    ((TelvanorOLAPChart2010)myWP).HideMeasureTitle = Convert.ToBoolean(HideMeasureTitle);
+                    myWP.HideMeasureTitle = Convert.ToBoolean(HideMeasureTitle);
                 }
                 if (!string.IsNullOrEmpty(ShowTop))
                 {
-                    ((TelvanorOLAPChart2010)myWP).ShowTop = Convert.ToInt32(ShowTop);
+                    myWP.ShowTop = Convert.ToInt32(ShowTop);
                 }
                 if (!string.IsNullOrEmpty(DrillthroughMembers))
                 {
-                    ((TelvanorOLAPChart2010)myWP).DrillthroughMembers = DrillthroughMembers;
+                    myWP.DrillthroughMembers = DrillthroughMembers;
                 }
                 if (!string.IsNullOrEmpty(Filters))
                 {
-                    ((TelvanorOLAPChart2010)myWP).Filters = Filters;
+                    myWP.Filters = Filters;
                 }
                 //Caching
                 if (!string.IsNullOrEmpty(Caching))
                 {
-                    ((TelvanorOLAPChart2010)myWP).Caching = Convert.ToInt32(Caching);
+                    myWP.Caching = Convert.ToInt32(Caching);
                 }
                 manager.SaveChanges(myWP);
 

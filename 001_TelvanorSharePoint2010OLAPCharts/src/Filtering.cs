@@ -106,27 +106,27 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         public static DataTable GetLevelMembers(string connString, string cubeName, string dimension, string hierarchy,
            int levelNumber, string memberUnique)
         {
-            AdomdRestrictionCollection acc = new AdomdRestrictionCollection();
-            acc.Clear();
-            acc.Add(new AdomdRestriction("CUBE_NAME", cubeName));
-            acc.Add(new AdomdRestriction("DIMENSION_UNIQUE_NAME", dimension));
-            acc.Add(new AdomdRestriction("HIERARCHY_UNIQUE_NAME", hierarchy));
+            AdomdRestrictionCollection restricts = new AdomdRestrictionCollection();
+            restricts.Clear();
+            restricts.Add(new AdomdRestriction("CUBE_NAME", cubeName));
+            restricts.Add(new AdomdRestriction("DIMENSION_UNIQUE_NAME", dimension));
+            restricts.Add(new AdomdRestriction("HIERARCHY_UNIQUE_NAME", hierarchy));
 
             if (memberUnique != null)
             {
-                acc.Add(new AdomdRestriction("TREE_OP", 1));
-                acc.Add(new AdomdRestriction("MEMBER_UNIQUE_NAME", memberUnique));
+                restricts.Add(new AdomdRestriction("TREE_OP", 1));
+                restricts.Add(new AdomdRestriction("MEMBER_UNIQUE_NAME", memberUnique));
             }
             else
             {
-                acc.Add(new AdomdRestriction("LEVEL_NUMBER", levelNumber));
+                restricts.Add(new AdomdRestriction("LEVEL_NUMBER", levelNumber));
             }
 
             DataSet dSet = null;
             using (AdomdConnection conn = new AdomdConnection(connString))
             {
                 conn.Open();
-                dSet = conn.GetSchemaDataSet("MDSCHEMA_MEMBERS", acc);
+                dSet = conn.GetSchemaDataSet("MDSCHEMA_MEMBERS", restricts);
             }
             return dSet.Tables[0];
         }

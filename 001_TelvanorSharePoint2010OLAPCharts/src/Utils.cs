@@ -14,8 +14,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         {
             if (original.Length > length)
             {
-                string result = original.Substring(0, length) + "...";
-                return result;
+                return original.Substring(0, length) + "...";
             }
             return original;
         }
@@ -121,7 +120,7 @@ namespace Telvanor.SharePoint2010.OLAPCharts
         {
             System.Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
-            return ((int)version.Major).ToString() + "." + version.Minor.ToString();
+            return version.Major.ToString() + "." + version.Minor.ToString();
         }
 
 
