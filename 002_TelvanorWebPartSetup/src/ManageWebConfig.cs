@@ -324,11 +324,11 @@ namespace Telvanor.WebPart.Setup
 
             // All three helpers run every time; none is skipped because an earlier one returned
             // true, so each section gets its own check.
-            bool result = installHttpHandler(doc);
-            bool result1 = installHandlers(doc);
-            bool result2 = installAppSettings(doc);
+            bool httpHandlerAdded = installHttpHandler(doc);
+            bool handlerAdded = installHandlers(doc);
+            bool appSettingsAdded = installAppSettings(doc);
 
-            if (result ==true || result1 ==true || result2==true)
+            if (httpHandlerAdded ==true || handlerAdded ==true || appSettingsAdded==true)
             {
                 doc.Save("C:\\inetpub\\wwwroot\\wss\\VirtualDirectories\\" + portNumber + "\\web.config");
                 SetupLog.Log("web.config updated");
@@ -508,17 +508,17 @@ namespace Telvanor.WebPart.Setup
             else
             {
                 XmlNode handlersNode = nodes[0];
-                bool postBackItemFound = false;
+                bool chartHandlerFound = false;
                 // A matching add element stops the scan, and nothing is written.
                 foreach (XmlNode node in handlersNode.ChildNodes)
                 {
                     if (node.Name == "add" && node.Attributes["path"] != null && node.Attributes["name"].Value == "ChartImageHandler")
                     {
-                        postBackItemFound = true;
+                        chartHandlerFound = true;
                         break;
                     }
                 }
-                if (postBackItemFound)
+                if (chartHandlerFound)
                 {
                     SetupLog.Log("ChartImageHandler found in handlers");
                     return false;
@@ -562,18 +562,18 @@ namespace Telvanor.WebPart.Setup
             else
             {
                 XmlNode httpHandlersNode = nodes[0];
-                bool postBackItemFound = false;
+                bool chartHandlerFound = false;
                 foreach (XmlNode node in httpHandlersNode.ChildNodes)
                 {
                     // An existing entry counts as found only by its path attribute, so an entry
                     // with a different path but the same handler type is not treated as a match.
                     if (node.Name == "add" && node.Attributes["path"] != null && node.Attributes["path"].Value == "ChartImg.axd")
                     {
-                        postBackItemFound = true;
+                        chartHandlerFound = true;
                         break;
                     }
                 }
-                if (postBackItemFound)
+                if (chartHandlerFound)
                 {
                     SetupLog.Log("ChartImg.axd found in httpHandlers");
                     return false;
@@ -614,11 +614,11 @@ namespace Telvanor.WebPart.Setup
                     "Please, Retract and again Deploy solution before your import license key.");
             }
 
-            XmlElement any = (XmlElement)nodes[0];
+            XmlNode licenseEntry = nodes[0];
 
             // This assumes the entry carries a value attribute, which every install path in this
             // class writes.
-            any.Attributes["value"].Value = licKey;
+            licenseEntry.Attributes["value"].Value = licKey;
 
             doc.Save("C:\\inetpub\\wwwroot\\wss\\VirtualDirectories\\" + portNumber + "\\web.config");
 
@@ -642,9 +642,9 @@ namespace Telvanor.WebPart.Setup
             }
 
             // As in InstallLicenseKey, only the first matching entry is read.
-            XmlElement any = (XmlElement)nodes[0];
+            XmlNode licenseEntry = nodes[0];
 
-            XmlAttribute result = any.Attributes["value"];
+            XmlAttribute result = licenseEntry.Attributes["value"];
             if (result != null)
             {
                 if (!string.IsNullOrEmpty(result.Value))

@@ -31,7 +31,7 @@ namespace Telvanor.WebPart.Setup
 
             // The value is escaped here and the XML writer escapes it again when saving, so "a&b"
             // is stored as "a&amp;amp;b"; UnescapeXML removes one layer.
-            xmlAttribute.Value = SecurityElement.Escape(attributeValue); ;           
+            xmlAttribute.Value = SecurityElement.Escape(attributeValue);
 
             parentElement.Attributes.Append(xmlAttribute);
         }

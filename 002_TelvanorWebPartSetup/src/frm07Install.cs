@@ -63,7 +63,7 @@ namespace Telvanor.WebPart.Setup
                     this.Cursor = Cursors.WaitCursor;
 
                     String license = String.Empty;
-                    using (FileStream fs = (FileStream)openFileDialog1.OpenFile())
+                    using (Stream fs = openFileDialog1.OpenFile())
                     {
                         using (StreamReader sr = new StreamReader(fs))
                         {
@@ -232,9 +232,8 @@ namespace Telvanor.WebPart.Setup
             {
                 this.addMsg("Deploying on " + ddlSiteCollections.Text + "...");
 
-                var f = SPFarm.Local;
                 // Matches by SolutionId against a fixed GUID; Retract matches by Id instead.
-                var solution = (from s in f.Solutions 
+                var solution = (from s in SPFarm.Local.Solutions 
                                        where s.SolutionId.ToString() == "278a14a6-594c-4092-911a-9a643302df63" 
                                        select s);
 
@@ -353,8 +352,7 @@ namespace Telvanor.WebPart.Setup
                 ss.Features.Remove(new Guid("017a2dce-736b-49cf-9e99-3733325053a1"));
                 this.addMsg("Feature deactivated.");
                 
-                var f = SPFarm.Local;
-                var solution = (from s in f.Solutions 
+                var solution = (from s in SPFarm.Local.Solutions 
                                 where s.Id.ToString() == "278a14a6-594c-4092-911a-9a643302df63"
                                        select s);
 
@@ -407,8 +405,7 @@ namespace Telvanor.WebPart.Setup
 
             if (ddlSiteCollections.Text != "-" && !string.IsNullOrEmpty(ddlSiteCollections.Text))
             {
-                var f = SPFarm.Local;
-                var solution = from s in f.Solutions 
+                var solution = from s in SPFarm.Local.Solutions 
                                 where s.SolutionId.ToString() == "278a14a6-594c-4092-911a-9a643302df63" 
                                select s;
 
@@ -495,15 +492,15 @@ namespace Telvanor.WebPart.Setup
         /// </summary>
         void recycleAppPool(string poolName) 
         {
-            System.Diagnostics.Process iisreset = new System.Diagnostics.Process();
-            iisreset.StartInfo.FileName = Environment.SystemDirectory + "\\inetsrv\\appcmd.exe";
-            iisreset.StartInfo.Arguments = "recycle apppool /apppool.name:\"" + (poolName ?? string.Empty).Replace("\"", string.Empty) + "\"";    
-            iisreset.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-            iisreset.Start();
-            iisreset.WaitForExit();
+            System.Diagnostics.Process appcmd = new System.Diagnostics.Process();
+            appcmd.StartInfo.FileName = Environment.SystemDirectory + "\\inetsrv\\appcmd.exe";
+            appcmd.StartInfo.Arguments = "recycle apppool /apppool.name:\"" + (poolName ?? string.Empty).Replace("\"", string.Empty) + "\"";    
+            appcmd.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            appcmd.Start();
+            appcmd.WaitForExit();
             // A failed recycle is raised, so that it is not reported as done.
-            int result = iisreset.ExitCode;        
-            iisreset.Close();        
+            int result = appcmd.ExitCode;        
+            appcmd.Close();        
             if (result != 0)
             {
                 throw new Exception("Recycling the application pool " + poolName + " failed (appcmd exit code " + result + ").");
